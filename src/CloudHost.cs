@@ -101,13 +101,21 @@ internal static class Relay
         return line.Count > 0 ? Encoding.UTF8.GetString([.. line]) : null;
     }
 
+    // The connector and the form may both ask first; one identity must come of it.
+    private static readonly SemaphoreSlim registering = new(1, 1);
+
     /// <summary>Registers this host with the relay the first time it needs an identity.</summary>
     public static async Task<CloudHostState> Registered(ServerSettings settings, CloudHostStore store, CancellationToken token)
     {
-        if (store.Load() is { HostId.Length: > 0 } state) return state;
-        var reply = await Ask(settings, token, "REGISTER", Environment.MachineName);
-        store.Update(s => { s.HostId = reply[1]; s.HostSecret = reply[2]; });
-        return store.Load();
+        await registering.WaitAsync(token);
+        try
+        {
+            if (store.Load() is { HostId.Length: > 0 } state) return state;
+            var reply = await Ask(settings, token, "REGISTER", Environment.MachineName);
+            store.Update(s => { s.HostId = reply[1]; s.HostSecret = reply[2]; });
+            return store.Load();
+        }
+        finally { registering.Release(); }
     }
 }
 
