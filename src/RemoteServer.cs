@@ -127,7 +127,7 @@ public sealed class RemoteServer : IAsyncDisposable
             var login = (await reader.ReadLineAsync())?.Split('\t') ?? [];
             var mode = AccessRights.None;
             var valid = login.Length == 4 && login[0] == "LOGIN" && Enum.TryParse(login[1], out mode)
-                && Enum.IsDefined(typeof(AccessRights), mode) && mode is not (AccessRights.None or AccessRights.All);
+                && Enum.IsDefined(typeof(AccessRights), mode) && mode != AccessRights.None;
             var user = valid ? login[2] : "";
             var rights = valid ? Authenticate(user, login[3]) : null;
             var reason = !valid ? "The login request is malformed."
