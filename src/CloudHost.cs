@@ -214,9 +214,10 @@ public sealed class CloudHostConnector : IAsyncDisposable
                 store.Update(s => { s.Online = true; s.Status = "Connected to the ZALDEREN relay."; });
                 while (await Relay.ReadLine(client.GetStream()) is { } line)
                 {
-                    if (line.Split('\t') is ["REQUEST", var id, var email, var name, var expires])
+                    var part = line.Split('\t');
+                    if (part is ["REQUEST", var id, var email, var name, var expires])
                         store.Update(s => { if (!s.Requests.Exists(r => r.RequestId == id)) s.Requests.Add(new(id, email, name, long.Parse(expires))); });
-                    else if (line.Split('\t') is ["TUNNEL", var tunnel, var grant] && store.Load().Grants.Find(g => g.GrantId == grant) is { Revoked: false } paired)
+                    else if (part is ["TUNNEL", var tunnel, var grant] && store.Load().Grants.Find(g => g.GrantId == grant) is { Revoked: false } paired)
                         _ = Tunnel(server, settings, host, tunnel, paired.Email);
                 }
             }
