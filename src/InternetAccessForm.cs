@@ -117,7 +117,7 @@ public sealed class InternetAccessForm : Form
         busy = true; UseWaitCursor = true;
         try { await work(); }
         catch (Exception error) { NativeUi.Error(this, error); }
-        finally { busy = false; UseWaitCursor = false; Reload(); }
+        finally { busy = false; UseWaitCursor = false; try { Reload(); } catch (Exception error) { status.Text = UiText.T(error.Message); } }
     }
 
     private void Reload()

@@ -540,11 +540,13 @@ public sealed class MainForm : Form {
     /// Same order as quitting: the internet connector is disposed first, then the server.
     /// </summary>
     private async Task Stop() {
-        if(settings.MachineScope){await ServiceCommand("stop");return;}
-        if(internet is not null){await internet.DisposeAsync();internet=null;}
-        if(server is not null)await server.DisposeAsync();
-        server=null;count=0;
-        UpdateInfo();
+        if(settings.MachineScope){try{await ServiceCommand("stop");}catch(Exception ex){NativeUi.Error(this,ex);}return;}
+        try {
+            if(internet is not null){await internet.DisposeAsync();internet=null;}
+            if(server is not null)await server.DisposeAsync();
+            server=null;count=0;
+            UpdateInfo();
+        } catch(Exception ex) { NativeUi.Error(this,ex); }
     }
     private void Startup() {
         using var form=new Form();
@@ -576,7 +578,7 @@ public sealed class MainForm : Form {
     private async Task ServiceCommand(string action) {
         // runas is skipped when the process is already elevated. A non-zero exit code from sc.exe
         // becomes an exception.
-        var process=Process.Start(new ProcessStartInfo("sc.exe",$"{action} VelteTix") {
+        using var process=Process.Start(new ProcessStartInfo("sc.exe",$"{action} VelteTix") {
             UseShellExecute=true,Verb=MachineSettings.Elevated?"":"runas",WindowStyle=ProcessWindowStyle.Hidden});
         if(process is not null){await process.WaitForExitAsync();
             if(process.ExitCode!=0)throw new InvalidOperationException("Windows service command failed. Check the service log and Administrator permissions.");}

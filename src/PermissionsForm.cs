@@ -192,6 +192,7 @@ public sealed class PermissionsForm : Form
     private void Remove()
     {
         StoreCurrent();
+        if (editing is null) return;
         if (editing is ZalderenAccount account) draft.Accounts.Remove(account);
         else if (editing is WindowsAccessRule rule) draft.WindowsAccounts.Remove(rule);
         else

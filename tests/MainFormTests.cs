@@ -21,6 +21,27 @@ public class MainFormTests
     }
 
     [Fact]
+    public void AFailedServiceStopFromTheTrayIsShownToTheUser()
+    {
+        // Under Mono, as on a machine without the service, sc.exe cannot run.
+        using var form = new MainForm(machine: true, ownsTray: false);
+        string? shown = null;
+        using var closer = new System.Windows.Forms.Timer { Interval = 100 };
+        closer.Tick += (_, _) =>
+        {
+            var box = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != form);
+            if (box is null) return;
+            shown = box.Text;
+            box.Close();
+        };
+        closer.Start();
+        var tray = (ContextMenuStrip)typeof(MainForm).GetField("trayMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form)!;
+        tray.Items.Cast<ToolStripItem>().First(item => item.Text == "Stop server").PerformClick();
+        for (var i = 0; i < 100 && shown is null; i++) { Application.DoEvents(); Thread.Sleep(50); }
+        Assert.Equal("VelteTix", shown);
+    }
+
+    [Fact]
     public void GermanReachesTextsSetLaterButNotPreservedOnes()
     {
         using var form = new MainForm();
