@@ -540,8 +540,8 @@ public sealed class MainForm : Form {
     /// Same order as quitting: the internet connector is disposed first, then the server.
     /// </summary>
     private async Task Stop() {
-        if(settings.MachineScope){try{await ServiceCommand("stop");}catch(Exception ex){NativeUi.Error(this,ex);}return;}
         try {
+            if(settings.MachineScope){await ServiceCommand("stop");return;}
             if(internet is not null){await internet.DisposeAsync();internet=null;}
             if(server is not null)await server.DisposeAsync();
             server=null;count=0;
