@@ -12,7 +12,7 @@ using VelteTix.Shared.Help;
 /// </summary>
 public sealed class MainForm : Form {
     private readonly ServerSettings settings;
-    private RemoteServer server;
+    private RemoteServer? server;
     private IAsyncDisposable? internet;
     private IConnectionLicenceGate licenceGate;
     private Func<RemoteServer,ServerSettings,IAsyncDisposable> connectInternet;
