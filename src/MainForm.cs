@@ -26,7 +26,7 @@ public sealed class MainForm : Form {
     private readonly NotifyIcon tray;
     private readonly ContextMenuStrip trayMenu;
     private readonly TextBox log;
-    private int count;
+    private int sessionCount;
     private Form? logForm;
     private bool stoppingForExit;
     private bool exitReady;
@@ -431,7 +431,7 @@ public sealed class MainForm : Form {
                 }
                 await server.DisposeAsync();
                 server=null;
-                count=0;
+                sessionCount=0;
             }
             // This must be set before Close(), or FormClosing would cancel the close and hide the
             // window instead.
@@ -472,7 +472,7 @@ public sealed class MainForm : Form {
             UiText.T(settings.MachineScope?"Windows service":"Desktop mode"));
         information.Text=UiText.F("Computer: {0}\nIP address: {1}\nServer: {2}   TCP port: {3}",
             Environment.MachineName,ip,UiText.T(state),settings.Port)
-            +(settings.MachineScope?"":"   "+UiText.F("Sessions: {0}",count))
+            +(settings.MachineScope?"":"   "+UiText.F("Sessions: {0}",sessionCount))
             +"\n"+UiText.F("{0} · {1}",startup,
                 UiText.T(settings.RequireApproval?"Local connections require host approval"
                     : "Authenticated local access"));
@@ -504,7 +504,7 @@ public sealed class MainForm : Form {
             var created=new RemoteServer(settings,null,null,licenceGate);
             created.Log+=WriteLog;
             created.Chat+=text=>WriteLog("CHAT "+text);
-            created.SessionCount+=value=>{ if(!IsDisposed) BeginInvoke(new Action(()=>{count=value;UpdateInfo();})); };
+            created.SessionCount+=value=>{ if(!IsDisposed) BeginInvoke(new Action(()=>{sessionCount=value;UpdateInfo();})); };
             // Called from server threads. The dialog runs on the UI thread.
             // RunContinuationsAsynchronously keeps the server's continuation off the UI thread. A
             // disposed form answers false, which declines the connection.
@@ -544,7 +544,7 @@ public sealed class MainForm : Form {
             if(settings.MachineScope){await ServiceCommand("stop");return;}
             if(internet is not null){await internet.DisposeAsync();internet=null;}
             if(server is not null)await server.DisposeAsync();
-            server=null;count=0;
+            server=null;sessionCount=0;
             UpdateInfo();
         } catch(Exception ex) { NativeUi.Error(this,ex); }
     }
