@@ -58,8 +58,8 @@ public sealed class PermissionsForm : Form
         UiText.BindItems(rights, [.. Definitions.Select(d => d.Label)]);
         // The handler is removed on dispose so the shared language event does not keep a closed
         // form alive.
-        UiText.LanguageChanged += Refresh;
-        Disposed += (_, _) => UiText.LanguageChanged -= Refresh;
+        UiText.LanguageChanged += RefreshOwnerItem;
+        Disposed += (_, _) => UiText.LanguageChanged -= RefreshOwnerItem;
         UiText.KeepLeftToRight(users);
     }
 
@@ -232,7 +232,7 @@ public sealed class PermissionsForm : Form
         catch (Exception ex) { NativeUi.Error(this, ex); }
     }
 
-    private void Refresh()
+    private void RefreshOwnerItem()
     {
         // Only the owner label contains translated text, so only that list needs rebuilding.
         if (kind.SelectedIndex != 0 || users.Items.Count == 0) return;
