@@ -152,10 +152,7 @@ public sealed class InternetAccessForm : Form
         {
             view.Items.Clear();
             foreach (var row in rows)
-            {
-                var item = new ListViewItem(new[] { row.Account, row.Name }) { Tag = row.Id, Selected = row.Id == selection };
-                view.Items.Add(item);
-            }
+                view.Items.Add(new ListViewItem(new[] { row.Account, row.Name }) { Tag = row.Id, Selected = row.Id == selection });
         }
         finally { view.EndUpdate(); }
     }

@@ -66,8 +66,7 @@ public sealed class MainForm : Form {
         initialWindowSize=Size;
         settings=machine?MachineSettings.LoadOrCreate():ServerSettings.Load();
         information=new Label();
-        var header=NativeUi.BrandHeader("Server");
-        Controls.Add(header);
+        Controls.Add(NativeUi.BrandHeader("Server"));
         var tabs=new TabControl { Bounds=new Rectangle(16,82,628,400), Anchor=AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right };
         var overview=CreatePage(tabs,"Overview");
         var access=CreatePage(tabs,"Access");
