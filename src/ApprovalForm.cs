@@ -3,8 +3,8 @@ using VelteTix.Shared.Localization;
 namespace VelteTix.Server;
 
 /// <summary>
-/// The local approval prompt model: peer + session kind + remaining seconds + Allow/Reject.
-/// Automatically declines when the countdown runs out.
+/// The local approval prompt: the peer, the session kind and the seconds left, with Allow and
+/// Decline. Declines by itself when the countdown runs out.
 /// </summary>
 internal sealed class ApprovalForm : Form
 {
