@@ -93,7 +93,7 @@ public sealed class InternetAccessForm : Form
         // Polls every second but skips while an operation is running, so a refresh cannot
         // overwrite the list mid-action. Errors go to the status line rather than a dialog that
         // would repeat every tick.
-        refresh.Tick += (_, _) => { if (!busy) { try { Reload(); } catch (Exception error) { status.Text = UiText.T(error.Message); } } };
+        refresh.Tick += (_, _) => { if (!busy) ReloadOrShowError(); };
         Shown += (_, _) => { Reload(); refresh.Start(); };
         FormClosed += (_, _) => { refresh.Stop(); refresh.Dispose(); operations.Dispose(); };
     }
@@ -117,7 +117,13 @@ public sealed class InternetAccessForm : Form
         busy = true; UseWaitCursor = true;
         try { await work(); }
         catch (Exception error) { NativeUi.Error(this, error); }
-        finally { busy = false; UseWaitCursor = false; try { Reload(); } catch (Exception error) { status.Text = UiText.T(error.Message); } }
+        finally { busy = false; UseWaitCursor = false; ReloadOrShowError(); }
+    }
+
+    private void ReloadOrShowError()
+    {
+        try { Reload(); }
+        catch (Exception error) { status.Text = UiText.T(error.Message); }
     }
 
     private void Reload()
